@@ -16,6 +16,7 @@ using Lucene.Net.Store;
 using Explorer.Engine;
 using Explorer.Model;
 using Indexer.Engine.Parsers;
+using Indexer.Gui;
 
 namespace Indexer.Engine
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Collections;
-using Indexer.Engine.Index;
+using static Indexer.Engine.Index;
 
 namespace Indexer.Gui
 {

@@ -28,6 +28,13 @@ namespace Indexer.Gui {
 
       private volatile Thread WorkerThread;
 
+      [ThreadStatic]
+      private static Worker _running;
+      /// <summary>
+      /// The Worker whose job runs on the calling thread, or null.
+      /// </summary>
+      internal static Worker Running { get { return _running; } }
+
       private System.Windows.Forms.Timer _updater;
       /// <summary>
       /// Plain value type, so the copy taken under the lock in Update is a consistent snapshot.
@@ -61,7 +68,12 @@ namespace Indexer.Gui {
          command.Worker = this;
          try {
             MethodInvoker invoker = delegate {
-               command.DoWork();
+               WorkItemRunning();
+               try {
+                  command.DoWork();
+               } finally {
+                  _running = null;
+               }
             };
             // Cleared first so an error left from an earlier run of the same item is not rethrown.
             command.Error = null;
@@ -97,6 +109,7 @@ namespace Indexer.Gui {
       /// </summary>
       internal void WorkItemRunning() {
          WorkerThread = Thread.CurrentThread;
+         _running = this;
          SetWorkersPriority();
       }
 

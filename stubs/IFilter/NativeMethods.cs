@@ -1,0 +1,94 @@
+// Stands in for Windows' filter host, query.dll's LoadIFilter, which this machine lacks (there is
+// no COM here). It serves one managed IFilter that does real work: the text of a .docx file, one
+// chunk a paragraph of word/document.xml. Any other file gets E_FAIL, as for a file with no filter.
+namespace LorreNo.IFilter {
+   using System;
+   using System.Collections.Generic;
+   using System.IO;
+   using System.IO.Compression;
+   using System.Linq;
+   using System.Xml.Linq;
+
+   internal static class NativeMethods {
+      private const int E_FAIL = unchecked((int)0x80004005);
+
+      public static int LoadIFilter(string pwcsPath, object pUnkOuter, out object ppIUnk) {
+         ppIUnk = null;
+         if (!string.Equals(Path.GetExtension(pwcsPath), ".docx", StringComparison.OrdinalIgnoreCase) || !File.Exists(pwcsPath)) {
+            return E_FAIL;
+         }
+         ppIUnk = new DocxFilter(pwcsPath);
+         return 0;
+      }
+
+      private class DocxFilter : IFilter {
+         private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+         private string _fileName;
+         private List<string> _paragraphs;
+         private int _chunk;
+         private int _offset;
+
+         public DocxFilter(string fileName) {
+            _fileName = fileName;
+         }
+
+         public IFilterReturnCode Init(IFILTER_INIT grfFlags, int cAttributes, nint aAttributes, out IFILTER_FLAGS pdwFlags) {
+            pdwFlags = 0;
+            try {
+               using (ZipArchive archive = new ZipArchive(File.OpenRead(_fileName))) {
+                  ZipArchiveEntry entry = archive.GetEntry("word/document.xml");
+                  if (entry == null) {
+                     return IFilterReturnCode.FILTER_E_UNKNOWNFORMAT;
+                  }
+                  using (Stream stream = entry.Open()) {
+                     _paragraphs = XDocument.Load(stream).Descendants(W + "p")
+                        .Select(p => string.Concat(p.Descendants(W + "t").Select(t => t.Value)))
+                        .Where(text => text.Length > 0).ToList();
+                  }
+               }
+            } catch (InvalidDataException) {
+               return IFilterReturnCode.FILTER_E_UNKNOWNFORMAT;
+            }
+            _chunk = 0;
+            _offset = -1;
+            return IFilterReturnCode.S_OK;
+         }
+
+         public IFilterReturnCode GetChunk(out STAT_CHUNK pStat) {
+            pStat = new STAT_CHUNK();
+            if (_offset >= 0) {
+               _chunk++;
+            }
+            if (_chunk >= _paragraphs.Count) {
+               return IFilterReturnCode.FILTER_E_END_OF_CHUNKS;
+            }
+            _offset = 0;
+            pStat.idChunk = _chunk + 1;
+            pStat.breakType = CHUNK_BREAKTYPE.CHUNK_EOP;
+            pStat.flags = CHUNKSTATE.CHUNK_TEXT;
+            return IFilterReturnCode.S_OK;
+         }
+
+         public IFilterReturnCode GetText(ref uint pcwcBuffer, char[] awcBuffer) {
+            string text = _paragraphs[_chunk];
+            if (_offset >= text.Length) {
+               pcwcBuffer = 0;
+               return IFilterReturnCode.FILTER_E_NO_MORE_TEXT;
+            }
+            int count = Math.Min((int)pcwcBuffer, text.Length - _offset);
+            text.CopyTo(_offset, awcBuffer, 0, count);
+            _offset += count;
+            pcwcBuffer = (uint)count;
+            return _offset >= text.Length ? IFilterReturnCode.FILTER_S_LAST_TEXT : IFilterReturnCode.S_OK;
+         }
+
+         public int GetValue(ref nint PropVal) {
+            return unchecked((int)IFilterReturnCode.FILTER_E_NO_MORE_VALUES);
+         }
+
+         public int BindRegion(ref FILTERREGION origPos, ref Guid riid, ref object ppunk) {
+            return unchecked((int)IFilterReturnCode.E_NOTIMPL);
+         }
+      }
+   }
+}
