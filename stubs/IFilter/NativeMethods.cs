@@ -1,6 +1,8 @@
 // Stands in for Windows' filter host, query.dll's LoadIFilter, which this machine lacks (there is
 // no COM here). It serves one managed IFilter that does real work: the text of a .docx file, one
-// chunk a paragraph of word/document.xml. Any other file gets E_FAIL, as for a file with no filter.
+// chunk a paragraph of word/document.xml. A file is a .docx by its content, whatever its name (the
+// index hands a copy named parser.input for a file inside a mounted zip); any other file gets
+// E_FAIL, as a file with no filter does.
 namespace LorreNo.IFilter {
    using System;
    using System.Collections.Generic;
@@ -14,7 +16,13 @@ namespace LorreNo.IFilter {
 
       public static int LoadIFilter(string pwcsPath, object pUnkOuter, out object ppIUnk) {
          ppIUnk = null;
-         if (!string.Equals(Path.GetExtension(pwcsPath), ".docx", StringComparison.OrdinalIgnoreCase) || !File.Exists(pwcsPath)) {
+         try {
+            using (ZipArchive archive = new ZipArchive(File.OpenRead(pwcsPath))) {
+               if (archive.GetEntry(DocxFilter.DocumentEntry) == null) {
+                  return E_FAIL;
+               }
+            }
+         } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) {
             return E_FAIL;
          }
          ppIUnk = new DocxFilter(pwcsPath);
@@ -22,6 +30,7 @@ namespace LorreNo.IFilter {
       }
 
       private class DocxFilter : IFilter {
+         public const string DocumentEntry = "word/document.xml";
          private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
          private string _fileName;
          private List<string> _paragraphs;
@@ -36,17 +45,13 @@ namespace LorreNo.IFilter {
             pdwFlags = 0;
             try {
                using (ZipArchive archive = new ZipArchive(File.OpenRead(_fileName))) {
-                  ZipArchiveEntry entry = archive.GetEntry("word/document.xml");
-                  if (entry == null) {
-                     return IFilterReturnCode.FILTER_E_UNKNOWNFORMAT;
-                  }
-                  using (Stream stream = entry.Open()) {
+                  using (Stream stream = archive.GetEntry(DocumentEntry).Open()) {
                      _paragraphs = XDocument.Load(stream).Descendants(W + "p")
                         .Select(p => string.Concat(p.Descendants(W + "t").Select(t => t.Value)))
                         .Where(text => text.Length > 0).ToList();
                   }
                }
-            } catch (InvalidDataException) {
+            } catch (System.Xml.XmlException) {
                return IFilterReturnCode.FILTER_E_UNKNOWNFORMAT;
             }
             _chunk = 0;
