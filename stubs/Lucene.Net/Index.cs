@@ -7,7 +7,7 @@ using Lucene.Net.Store;
 namespace Lucene.Net.Index
 {
     /// <summary>
-    /// A word of a field. Terms are ordered by field and then text, both in ordinal order.
+    /// A word of a field; terms are ordered by field, then text (ordinal).
     /// </summary>
     public sealed class Term
     {
@@ -20,20 +20,13 @@ namespace Lucene.Net.Index
             _text = text;
         }
 
-        public string Field()
-        {
-            return _field;
-        }
+        public string Field() => _field;
 
-        public string Text()
-        {
-            return _text;
-        }
+        public string Text() => _text;
     }
 
     /// <summary>
-    /// Walks the term dictionary in order. It starts positioned on its first term, and Term()
-    /// returns null once it has moved past the last one.
+    /// Walks the terms in order. It starts on its first term; Term() is null past the last one.
     /// </summary>
     public class TermEnum
     {
@@ -46,76 +39,57 @@ namespace Lucene.Net.Index
             _index = index;
         }
 
-        public Term Term()
-        {
-            if (_file == null || _index >= _file.TermCount)
-                return null;
-            return new Term(_file.TermFields[_index], _file.TermTexts[_index]);
-        }
+        public Term Term() => _index < _file.TermCount ? new Term(_file.TermFields[_index], _file.TermTexts[_index]) : null;
 
         public bool Next()
         {
-            if (_file == null || _index >= _file.TermCount)
-                return false;
-            _index++;
+            if (_index < _file.TermCount)
+                _index++;
             return _index < _file.TermCount;
         }
 
         public void Close()
         {
-            _file = null;
+            _index = _file.TermCount;
         }
     }
 
     /// <summary>
-    /// The live documents that contain one term, in ascending order, with the term's positions
-    /// in each. Next must be called before the first Doc().
+    /// The documents of one term in ascending order, with the term's positions in each; documents
+    /// in the deleted list are skipped. Next must be called before the first Doc().
     /// </summary>
     public class TermDocs
     {
-        private SegmentsFile _file;
+        private byte[] _data;
         private int _position;
         private int _left;
+        private bool[] _deleted;
         private int _doc = -1;
         internal int Freq;
         internal int[] Positions = new int[4];
 
-        /// <summary>
-        /// A term number of -1 gives an empty enumeration.
-        /// </summary>
-        internal TermDocs(SegmentsFile file, int term)
+        internal TermDocs(byte[] data, int position, int count, bool[] deleted)
         {
-            _file = file;
-            if (term >= 0)
-            {
-                _position = file.PostingStarts[term];
-                _left = file.DocFreqs[term];
-            }
+            _data = data;
+            _position = position;
+            _left = count;
+            _deleted = deleted;
         }
 
-        public int Doc()
-        {
-            return _doc;
-        }
+        public int Doc() => _doc;
 
         public bool Next()
         {
-            while (_file != null && _left > 0)
+            while (_left > 0)
             {
                 _left--;
-                byte[] data = _file.PostingData;
-                _doc = ByteList.ReadVInt(data, ref _position);
-                Freq = ByteList.ReadVInt(data, ref _position);
+                _doc = PostingList.ReadVInt(_data, ref _position);
+                Freq = PostingList.ReadVInt(_data, ref _position);
                 if (Positions.Length < Freq)
                     Positions = new int[Math.Max(Freq, Positions.Length * 2)];
-                int position = 0;
                 for (int i = 0; i < Freq; i++)
-                {
-                    position += ByteList.ReadVInt(data, ref _position);
-                    Positions[i] = position;
-                }
-
-                if (!_file.Deleted[_doc])
+                    Positions[i] = PostingList.ReadVInt(_data, ref _position) + (i == 0 ? 0 : Positions[i - 1]);
+                if (_deleted == null || !_deleted[_doc])
                     return true;
             }
             return false;
@@ -123,14 +97,12 @@ namespace Lucene.Net.Index
 
         public void Close()
         {
-            _file = null;
             _left = 0;
         }
     }
 
     /// <summary>
-    /// A snapshot of the index in a Directory, loaded completely by Open. Deletions made through
-    /// it are written to the Directory on Close.
+    /// The index in a Directory as Open found it. Deletions made through it are written on Close.
     /// </summary>
     public class IndexReader
     {
@@ -138,72 +110,39 @@ namespace Lucene.Net.Index
         private SegmentsFile _file;
         private bool _deletionsChanged;
 
-        private IndexReader(Directory directory, SegmentsFile file)
+        private IndexReader()
         {
-            _directory = directory;
-            _file = file;
         }
 
         public static IndexReader Open(Directory directory)
         {
-            return new IndexReader(directory, SegmentsFile.Load(directory));
+            return new IndexReader { _directory = directory, _file = SegmentsFile.Load(directory) };
         }
 
-        private SegmentsFile File
-        {
-            get
-            {
-                if (_file == null)
-                    throw new InvalidOperationException("The IndexReader is closed.");
-                return _file;
-            }
-        }
+        private SegmentsFile File => _file ?? throw new InvalidOperationException("The IndexReader is closed.");
 
-        public int NumDocs()
-        {
-            return File.MaxDoc - File.DeletedCount;
-        }
+        public int NumDocs() => File.Stored.Count - File.DeletedCount;
 
-        internal int MaxDoc()
-        {
-            return File.MaxDoc;
-        }
-
-        internal bool IsDeleted(int n)
-        {
-            return File.Deleted[n];
-        }
+        internal bool IsDeleted(int n) => File.Deleted[n];
 
         public Document Document(int n)
         {
-            if (n < 0 || n >= File.MaxDoc)
-                throw new ArgumentOutOfRangeException("n");
             if (File.Deleted[n])
                 throw new ArgumentException("Document " + n + " is deleted.");
-            return File.ReadDocument(n);
+            return SegmentsFile.DecodeDocument(File.Stored[n]);
         }
 
         internal void DeleteDocument(int n)
         {
-            if (n < 0 || n >= File.MaxDoc)
-                throw new ArgumentOutOfRangeException("n");
             if (!File.Deleted[n])
-            {
-                File.Deleted[n] = true;
                 File.DeletedCount++;
-                _deletionsChanged = true;
-            }
+            File.Deleted[n] = true;
+            _deletionsChanged = true;
         }
 
-        public TermEnum Terms(Term t)
-        {
-            return new TermEnum(File, File.Seek(t.Field(), t.Text()));
-        }
+        public TermEnum Terms(Term t) => new TermEnum(File, File.Seek(t.Field(), t.Text()));
 
-        public TermDocs TermDocs(Term t)
-        {
-            return new TermDocs(File, File.Find(t.Field(), t.Text()));
-        }
+        public TermDocs TermDocs(Term t) => File.Postings(File.Find(t.Field(), t.Text()), true);
 
         public void Close()
         {

@@ -11,9 +11,9 @@ using Lucene.Net.Search;
 namespace Lucene.Net.QueryParsers
 {
     /// <summary>
-    /// Parses queries over one field: quoted phrases or bare words, joined by AND and OR (AND
-    /// binds tighter, a missing operator means OR), with parentheses. Each phrase is analyzed;
-    /// one token gives a term, several a phrase at consecutive positions, none nothing.
+    /// Parses quoted texts joined by AND and OR (AND binds tighter), with parentheses. A text is
+    /// analyzed: one token gives that term, several a phrase at consecutive positions, none a
+    /// query that matches nothing.
     /// </summary>
     public class QueryParser
     {
@@ -30,67 +30,52 @@ namespace Lucene.Net.QueryParsers
 
         public Query Parse(string query)
         {
-            _text = query ?? "";
+            _text = query;
             _position = 0;
             Query result = ParseOr();
-            SkipSpaces();
-            if (_position < _text.Length)
+            if (SkipSpaces() < _text.Length)
                 throw Error("Unexpected '" + _text[_position] + "'");
             return result;
         }
 
-        private FormatException Error(string message)
-        {
-            return new FormatException(message + " at position " + _position + " in query: " + _text);
-        }
+        private FormatException Error(string message) => new FormatException(message + " at " + _position + " in the query " + _text);
 
-        private void SkipSpaces()
+        private int SkipSpaces()
         {
             while (_position < _text.Length && char.IsWhiteSpace(_text[_position]))
                 _position++;
+            return _position;
+        }
+
+        private bool Take(string word)
+        {
+            if (SkipSpaces() + word.Length > _text.Length || string.CompareOrdinal(_text, _position, word, 0, word.Length) != 0)
+                return false;
+            _position += word.Length;
+            return true;
         }
 
         /// <summary>
-        /// Consumes the operator word when it comes next as a whole word.
+        /// Takes AND or OR when it stands as a word, followed by a space, '(' or '"'.
         /// </summary>
-        private bool TakeOperator(string word)
+        private bool TakeOperator(string op)
         {
-            SkipSpaces();
-            int end = _position + word.Length;
-            if (end > _text.Length
-                || string.CompareOrdinal(_text, _position, word, 0, word.Length) != 0
-                || (end < _text.Length && !char.IsWhiteSpace(_text[end]) && _text[end] != '(' && _text[end] != '"'))
+            int end = SkipSpaces() + op.Length;
+            if (end >= _text.Length || string.CompareOrdinal(_text, _position, op, 0, op.Length) != 0 || char.IsLetterOrDigit(_text[end]))
                 return false;
             _position = end;
             return true;
         }
 
-        private bool AtClauseStart()
-        {
-            SkipSpaces();
-            return _position < _text.Length && _text[_position] != ')';
-        }
+        private Query ParseOr() => Combine(ParseAnd, "OR", false);
 
-        private Query ParseOr()
-        {
-            List<Query> clauses = new List<Query>();
-            clauses.Add(ParseAnd());
-            while (TakeOperator("OR") || AtClauseStart())
-                clauses.Add(ParseAnd());
-            return Combine(clauses, false);
-        }
+        private Query ParseAnd() => Combine(ParseClause, "AND", true);
 
-        private Query ParseAnd()
+        private Query Combine(Func<Query> parse, string op, bool required)
         {
-            List<Query> clauses = new List<Query>();
-            clauses.Add(ParseClause());
-            while (TakeOperator("AND"))
-                clauses.Add(ParseClause());
-            return Combine(clauses, true);
-        }
-
-        private static Query Combine(List<Query> clauses, bool required)
-        {
+            List<Query> clauses = new List<Query> { parse() };
+            while (TakeOperator(op))
+                clauses.Add(parse());
             if (clauses.Count == 1)
                 return clauses[0];
 
@@ -102,68 +87,38 @@ namespace Lucene.Net.QueryParsers
 
         private Query ParseClause()
         {
-            SkipSpaces();
-            if (_position >= _text.Length)
-                throw Error("Missing term");
-
-            char c = _text[_position];
-            if (c == '(')
+            if (Take("("))
             {
-                _position++;
                 Query result = ParseOr();
-                SkipSpaces();
-                if (_position >= _text.Length || _text[_position] != ')')
+                if (!Take(")"))
                     throw Error("Missing ')'");
-                _position++;
                 return result;
             }
-            if (c == ')')
-                throw Error("Unexpected ')'");
+            if (!Take("\""))
+                throw Error("Expected '\"' or '('");
 
             StringBuilder phrase = new StringBuilder();
-            if (c == '"')
+            while (_position < _text.Length && _text[_position] != '"')
             {
-                _position++;
-                while (true)
-                {
-                    if (_position >= _text.Length)
-                        throw Error("Missing closing quote");
-                    c = _text[_position++];
-                    if (c == '"')
-                        break;
-                    if (c == '\\' && _position < _text.Length)
-                        c = _text[_position++];
-                    phrase.Append(c);
-                }
+                if (_text[_position] == '\\' && _position + 1 < _text.Length)
+                    _position++;
+                phrase.Append(_text[_position++]);
             }
-            else
-                while (_position < _text.Length && !char.IsWhiteSpace(_text[_position])
-                    && _text[_position] != '(' && _text[_position] != ')' && _text[_position] != '"')
-                    phrase.Append(_text[_position++]);
+            if (_position++ >= _text.Length)
+                throw Error("Missing '\"'");
 
-            return Analyze(phrase.ToString());
-        }
-
-        private Query Analyze(string phrase)
-        {
             List<Term> terms = new List<Term>();
-            TokenStream stream = _analyzer.TokenStream(_field, new StringReader(phrase));
+            TokenStream stream = _analyzer.TokenStream(_field, new StringReader(phrase.ToString()));
             try
             {
-                Token token;
-                while ((token = stream.Next()) != null)
+                for (Token token = stream.Next(); token != null; token = stream.Next())
                     terms.Add(new Term(_field, token.TermText()));
             }
             finally
             {
                 stream.Close();
             }
-
-            if (terms.Count == 0)
-                return new BooleanQuery();
-            if (terms.Count == 1)
-                return new TermQuery(terms[0]);
-            return new PhraseQuery(terms);
+            return terms.Count == 0 ? (Query)new BooleanQuery() : new PhraseQuery(terms);
         }
     }
 }

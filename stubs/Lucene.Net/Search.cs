@@ -1,9 +1,10 @@
 // Stands in for Lucene.Net 2.0 (Lucene.Net.Search): only the members this program calls,
-// written for it. The registry serves Lucene.Net 4.8 alone, whose API differs. There is no
-// scoring: hits come in document order.
+// written for it. The registry serves Lucene.Net 4.8 alone, whose API differs. Nothing is
+// scored: hits come in document order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
 
@@ -12,36 +13,13 @@ namespace Lucene.Net.Search
     public abstract class Query
     {
         /// <summary>
-        /// The numbers of the live documents that match, in ascending order.
+        /// The live documents that match, in ascending order.
         /// </summary>
         internal abstract List<int> Matches(IndexReader reader);
     }
 
     /// <summary>
-    /// The documents that contain one term.
-    /// </summary>
-    internal class TermQuery : Query
-    {
-        private Term _term;
-
-        public TermQuery(Term term)
-        {
-            _term = term;
-        }
-
-        internal override List<int> Matches(IndexReader reader)
-        {
-            List<int> result = new List<int>();
-            TermDocs docs = reader.TermDocs(_term);
-            while (docs.Next())
-                result.Add(docs.Doc());
-            docs.Close();
-            return result;
-        }
-    }
-
-    /// <summary>
-    /// The documents that contain the terms at consecutive positions.
+    /// The documents holding the terms at consecutive positions (one term: holding the term).
     /// </summary>
     internal class PhraseQuery : Query
     {
@@ -54,53 +32,40 @@ namespace Lucene.Net.Search
 
         internal override List<int> Matches(IndexReader reader)
         {
-            // For each candidate document, the positions where the phrase may start.
-            List<int> docs = new List<int>();
-            List<List<int>> starts = new List<List<int>>();
+            // The candidate documents, and in each the positions where the phrase may start.
+            List<int> docs = null;
+            List<List<int>> starts = null;
             for (int i = 0; i < _terms.Count; i++)
             {
                 List<int> nextDocs = new List<int>();
                 List<List<int>> nextStarts = new List<List<int>>();
                 TermDocs termDocs = reader.TermDocs(_terms[i]);
-                int k = 0;
-                while (termDocs.Next())
+                for (int k = 0; termDocs.Next(); )
                 {
                     int doc = termDocs.Doc();
-                    List<int> candidates;
-                    if (i == 0)
-                    {
-                        candidates = new List<int>(termDocs.Freq);
-                        for (int p = 0; p < termDocs.Freq; p++)
-                            candidates.Add(termDocs.Positions[p]);
-                    }
-                    else
-                    {
-                        while (k < docs.Count && docs[k] < doc)
-                            k++;
-                        if (k == docs.Count)
-                            break;
-                        if (docs[k] != doc)
-                            continue;
-                        candidates = starts[k].FindAll(start => Array.BinarySearch(termDocs.Positions, 0, termDocs.Freq, start + i) >= 0);
-                    }
+                    while (docs != null && k < docs.Count && docs[k] < doc)
+                        k++;
+                    if (docs != null && (k == docs.Count || docs[k] != doc))
+                        continue;
 
-                    if (candidates.Count > 0)
+                    List<int> positions = new List<int>(termDocs.Positions.Take(termDocs.Freq));
+                    List<int> found = docs == null ? positions : starts[k].FindAll(start => positions.BinarySearch(start + i) >= 0);
+                    if (found.Count > 0)
                     {
                         nextDocs.Add(doc);
-                        nextStarts.Add(candidates);
+                        nextStarts.Add(found);
                     }
                 }
-                termDocs.Close();
                 docs = nextDocs;
                 starts = nextStarts;
             }
-            return docs;
+            return docs ?? new List<int>();
         }
     }
 
     /// <summary>
-    /// With required clauses, the documents matching all of them; otherwise the documents
-    /// matching any clause. No clause matches nothing.
+    /// The documents matching all required clauses, or without required clauses those matching
+    /// any clause. No clauses match nothing.
     /// </summary>
     public class BooleanQuery : Query
     {
@@ -110,8 +75,6 @@ namespace Lucene.Net.Search
 
         public static void SetMaxClauseCount(int maxClauseCount)
         {
-            if (maxClauseCount < 1)
-                throw new ArgumentException("maxClauseCount must be >= 1");
             _maxClauseCount = maxClauseCount;
         }
 
@@ -125,70 +88,28 @@ namespace Lucene.Net.Search
 
         internal override List<int> Matches(IndexReader reader)
         {
-            List<int> result = null;
             bool anyRequired = _required.Contains(true);
+            List<int> result = null;
             for (int i = 0; i < _clauses.Count; i++)
                 if (_required[i] || !anyRequired)
                 {
                     List<int> docs = _clauses[i].Matches(reader);
-                    if (result == null)
-                        result = docs;
-                    else if (anyRequired)
-                        result = Intersect(result, docs);
-                    else
-                        result = Union(result, docs);
+                    result = result == null ? docs : (anyRequired ? result.Intersect(docs) : result.Union(docs)).ToList();
                 }
-            return result ?? new List<int>();
-        }
-
-        private static List<int> Intersect(List<int> a, List<int> b)
-        {
-            List<int> result = new List<int>();
-            int i = 0;
-            int j = 0;
-            while (i < a.Count && j < b.Count)
-                if (a[i] < b[j])
-                    i++;
-                else if (a[i] > b[j])
-                    j++;
-                else
-                {
-                    result.Add(a[i]);
-                    i++;
-                    j++;
-                }
-            return result;
-        }
-
-        private static List<int> Union(List<int> a, List<int> b)
-        {
-            List<int> result = new List<int>(a.Count + b.Count);
-            int i = 0;
-            int j = 0;
-            while (i < a.Count || j < b.Count)
-                if (j == b.Count || (i < a.Count && a[i] < b[j]))
-                    result.Add(a[i++]);
-                else
-                {
-                    if (i < a.Count && a[i] == b[j])
-                        i++;
-                    result.Add(b[j++]);
-                }
+            result = result ?? new List<int>();
+            result.Sort();
             return result;
         }
     }
 
     /// <summary>
-    /// Restricts a search to the documents whose bit is set. Bits past the end count as unset.
+    /// Only documents whose bit is set can be hits; bits past the end count as unset.
     /// </summary>
     public abstract class Filter
     {
         public abstract BitArray Bits(IndexReader reader);
     }
 
-    /// <summary>
-    /// The documents a search found, in document order.
-    /// </summary>
     public class Hits
     {
         private IndexReader _reader;
@@ -200,28 +121,16 @@ namespace Lucene.Net.Search
             _ids = ids;
         }
 
-        public int Length()
-        {
-            return _ids.Count;
-        }
+        public int Length() => _ids.Count;
 
-        public int Id(int n)
-        {
-            return _ids[n];
-        }
+        public int Id(int n) => _ids[n];
 
-        public Document Doc(int n)
-        {
-            return _reader.Document(_ids[n]);
-        }
+        public Document Doc(int n) => _reader.Document(_ids[n]);
     }
 
     public abstract class Searcher
     {
-        public Hits Search(Query query)
-        {
-            return Search(query, null);
-        }
+        public Hits Search(Query query) => Search(query, null);
 
         public abstract Hits Search(Query query, Filter filter);
 
@@ -229,7 +138,7 @@ namespace Lucene.Net.Search
     }
 
     /// <summary>
-    /// Searches one IndexReader. Close leaves the reader open.
+    /// Searches an IndexReader; Close leaves the reader open.
     /// </summary>
     public class IndexSearcher : Searcher
     {
@@ -242,22 +151,13 @@ namespace Lucene.Net.Search
 
         public override Hits Search(Query query, Filter filter)
         {
-            if (query == null)
-                throw new ArgumentNullException("query");
-            if (_reader == null)
-                throw new InvalidOperationException("The IndexSearcher is closed.");
-
-            BitArray bits = filter == null ? null : filter.Bits(_reader);
-            List<int> ids = new List<int>();
-            foreach (int doc in query.Matches(_reader))
-                if (!_reader.IsDeleted(doc) && (bits == null || (doc < bits.Length && bits[doc])))
-                    ids.Add(doc);
+            BitArray bits = filter?.Bits(_reader);
+            List<int> ids = query.Matches(_reader).FindAll(doc => !_reader.IsDeleted(doc) && (bits == null || (doc < bits.Length && bits[doc])));
             return new Hits(_reader, ids);
         }
 
         public override void Close()
         {
-            _reader = null;
         }
     }
 }

@@ -29,13 +29,13 @@ namespace Indexer.Gui
         // The handle of each row of the results list.
         private List<int> _handles = new List<int>();
 
-        private TextBox _phrase = new TextBox { Name = "phrase", Width = 260 };
+        private TextBox _phrase = new TextBox { Name = "phrase", Width = 220 };
         private CheckBox _caseSensitive = new CheckBox { Name = "caseSensitive", Text = "Case sensitive", AutoSize = true };
         private CheckBox _wholeWords = new CheckBox { Name = "wholeWords", Text = "Whole words", AutoSize = true };
-        private TextBox _masks = new TextBox { Name = "masks", Text = "*", Width = 110 };
+        private TextBox _masks = new TextBox { Name = "masks", Text = "*", Width = 90 };
         private ComboBox _historyList = new ComboBox { Name = "history", DropDownStyle = ComboBoxStyle.DropDownList, Width = 640 };
         private ListView _results = new ListView { Name = "results", Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false };
-        private RichTextBox _view = new RichTextBox { Name = "view", Dock = DockStyle.Fill, ReadOnly = true, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9) };
+        private RichTextBox _view = new RichTextBox { Name = "view", Dock = DockStyle.Fill, ReadOnly = true, BackColor = SystemColors.Window, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9) };
         private ToolStripStatusLabel _documentsLabel = new ToolStripStatusLabel();
         private ToolStripStatusLabel _foundLabel = new ToolStripStatusLabel();
         private ToolStripStatusLabel _messageLabel = new ToolStripStatusLabel { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
@@ -184,6 +184,7 @@ namespace Indexer.Gui
             try
             {
                 _worker.Execute(new Job(work));
+                _messageLabel.Text = null;
                 return true;
             }
             catch (OperationCanceledException)
@@ -466,6 +467,8 @@ namespace Indexer.Gui
             {
                 _view.Select(lineStarts[hit.Row] + hit.Column, hit.Length);
                 _view.SelectionBackColor = Color.Yellow;
+                _view.SelectionColor = Color.Red;
+                _view.SelectionFont = new Font(_view.Font, FontStyle.Bold);
             }
             _view.Select(lineStarts[hits[0].Row] + hits[0].Column, 0);
             _view.ScrollToCaret();
