@@ -136,15 +136,17 @@ namespace Lucene.Net.Index
                 string field = compare <= 0 ? TermFields[i] : keys[j].Key;
                 string text = compare <= 0 ? TermTexts[i] : keys[j].Value;
                 int docFreq = 0;
-                if (compare <= 0 && compact)
-                    docFreq += output.CopyFrom(Postings(i, true), map);
-                else if (compare <= 0)
-                {
-                    output.Append(PostingData, PostingStarts[i], PostingStarts[i + 1] - PostingStarts[i]);
-                    docFreq += DocFreqs[i];
-                }
                 if (compare <= 0)
+                {
+                    if (compact)
+                        docFreq += output.CopyFrom(Postings(i, true), map);
+                    else
+                    {
+                        output.Append(PostingData, PostingStarts[i], PostingStarts[i + 1] - PostingStarts[i]);
+                        docFreq += DocFreqs[i];
+                    }
                     i++;
+                }
                 if (compare >= 0)
                 {
                     PostingList pending = Pending[keys[j].Key][keys[j].Value];
@@ -213,8 +215,11 @@ namespace Lucene.Net.Index
             if (directory.FileExists("deletions"))
                 using (BinaryReader reader = new BinaryReader(directory.OpenInput("deletions")))
                     if (reader.ReadInt32() == result.Stored.Count)
-                        for (int count = reader.ReadInt32(); count > 0; count--, result.DeletedCount++)
+                    {
+                        result.DeletedCount = reader.ReadInt32();
+                        for (int k = 0; k < result.DeletedCount; k++)
                             result.Deleted[reader.ReadInt32()] = true;
+                    }
             return result;
         }
 

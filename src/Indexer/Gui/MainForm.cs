@@ -138,9 +138,13 @@ namespace Indexer.Gui
             MainMenuStrip = menu;
         }
 
-        private static ToolStripMenuItem Item(string text, Keys keys, EventHandler click)
+        /// <summary>
+        /// A command runs once its menu has closed, so a job started from a menu leaves the mouse
+        /// and the keys free for Cancel and Esc.
+        /// </summary>
+        private ToolStripMenuItem Item(string text, Keys keys, EventHandler click)
         {
-            return new ToolStripMenuItem(text, null, click) { ShortcutKeys = keys };
+            return new ToolStripMenuItem(text, null, delegate { BeginInvoke(click, this, EventArgs.Empty); }) { ShortcutKeys = keys };
         }
 
         private static Button Button(string name, string text, EventHandler click)
@@ -407,6 +411,8 @@ namespace Indexer.Gui
                 }
                 FoundDocumentCountChanged(results.Count);
             }
+            else
+                _foundLabel.Text = null;
             _results.EndUpdate();
             if (search != null)
                 search.SetSelectionToListView(_results);
