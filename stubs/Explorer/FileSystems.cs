@@ -153,7 +153,7 @@ namespace Explorer.Engine
         /// Names match whatever their case, as on Windows: a path that does not exist as written
         /// is looked up part by part, ignoring case. The index lower-cases its seeds.
         /// </summary>
-        private static string Resolve(string path)
+        internal static string Resolve(string path)
         {
             if (File.Exists(path) || Directory.Exists(path) || !Path.IsPathRooted(path))
                 return path;
@@ -200,7 +200,7 @@ namespace Explorer.Engine
         public ZipFileSystem(char drive, string zipFile)
         {
             _drive = char.ToLowerInvariant(drive);
-            _zipFile = Path.GetFullPath(zipFile);
+            _zipFile = NativeFileSystem.Resolve(Path.GetFullPath(zipFile));
             try
             {
                 DateTime zipTime = File.GetLastWriteTime(_zipFile);
@@ -266,7 +266,7 @@ namespace Explorer.Engine
         private Entry CreateEntry(Item item)
         {
             FileAttributes attributes = item.Children != null ? FileAttributes.Directory : FileAttributes.ReadOnly;
-            return new Entry(GetFullName(item), item.Size, item.LastWriteTime, AddHidden(item.Name, attributes));
+            return new Entry(GetFullName(item), item.Size, item.LastWriteTime, attributes);
         }
 
         public override Entry GetFileInfo(string fileName)

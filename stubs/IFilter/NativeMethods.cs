@@ -17,12 +17,13 @@ namespace LorreNo.IFilter {
       public static int LoadIFilter(string pwcsPath, object pUnkOuter, out object ppIUnk) {
          ppIUnk = null;
          try {
-            using (ZipArchive archive = new ZipArchive(File.OpenRead(pwcsPath))) {
+            using (Stream stream = File.OpenRead(pwcsPath))
+            using (ZipArchive archive = new ZipArchive(stream)) {
                if (archive.GetEntry(DocxFilter.DocumentEntry) == null) {
                   return E_FAIL;
                }
             }
-         } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) {
+         } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException) {
             return E_FAIL;
          }
          ppIUnk = new DocxFilter(pwcsPath);
@@ -47,7 +48,7 @@ namespace LorreNo.IFilter {
                using (ZipArchive archive = new ZipArchive(File.OpenRead(_fileName))) {
                   using (Stream stream = archive.GetEntry(DocumentEntry).Open()) {
                      _paragraphs = XDocument.Load(stream).Descendants(W + "p")
-                        .Select(p => string.Concat(p.Descendants(W + "t").Select(t => t.Value)))
+                        .Select(p => string.Concat(p.Descendants().Where(e => e.Parent.Name == W + "r" && e.Ancestors(W + "p").First() == p).Select(RunText)))
                         .Where(text => text.Length > 0).ToList();
                   }
                }
@@ -57,6 +58,16 @@ namespace LorreNo.IFilter {
             _chunk = 0;
             _offset = -1;
             return IFilterReturnCode.S_OK;
+         }
+
+         /// <summary>
+         /// A run's text, where a tab or a line break separates words.
+         /// </summary>
+         private static string RunText(XElement item) {
+            if (item.Name == W + "t") {
+               return item.Value;
+            }
+            return item.Name == W + "tab" ? "\t" : item.Name == W + "br" || item.Name == W + "cr" ? "\n" : "";
          }
 
          public IFilterReturnCode GetChunk(out STAT_CHUNK pStat) {

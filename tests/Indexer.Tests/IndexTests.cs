@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Explorer.Model;
@@ -148,6 +149,33 @@ namespace Indexer.Tests
         }
 
         [Fact]
+        public void UpdateOfAddedFilesMovesItsProgressOnlyForward()
+        {
+            string[] files = Enumerable.Range(0, 30).Select(i => _files.Write("many/f" + i + ".txt", "word" + i)).ToArray();
+            StepsObserver observer = new StepsObserver();
+            using (Index index = NewIndex(observer))
+            {
+                index.Add(files);
+                observer.Steps.Clear();
+                index.Update();
+                Assert.Contains(3000, observer.Steps);
+                Assert.Equal(observer.Steps.OrderBy(step => step), observer.Steps);
+            }
+        }
+
+        private class StepsObserver : IIndexObserver
+        {
+            public List<int> Steps = new List<int>();
+            public void DocumentCountChanged(int documentCount) { }
+            public void FoundDocumentCountChanged(int documentCount) { }
+            public void OpenProgress(string message, int count) { }
+            public bool ShowProgress(int index) { Steps.Add(index); return true; }
+            public void ShowMessage(string message) { }
+            public void CloseProgress() { }
+            public bool InterruptRequested() { return false; }
+        }
+
+        [Fact]
         public void RebuildIndexesTheSeedsAnew()
         {
             using (Index index = NewIndexOfFolder())
@@ -207,6 +235,34 @@ namespace Indexer.Tests
                     Assert.Equal("zipword here\n", reader.ReadToEnd());
                 Assert.Equal(new[] { "a.cs", "b.txt" }, Find(index, "alpha"));
                 Assert.Equal(new[] { "inner.docx" }, Find(index, "Revenue", wholeWords: true));
+            }
+        }
+
+        [Fact]
+        public void AZipNamedWithCapitalsMountsWithItsDotNamedEntries()
+        {
+            string zip = _files.WriteZip("Lib.zip", ".editorconfig", "zipword", "src/.gen/x.cs", "zipword", "src/y.cs", "zipword");
+            using (Index index = NewIndex())
+            {
+                Assert.True(index.Mount(new[] { zip }));
+                Assert.Equal(new[] { ".editorconfig", "x.cs", "y.cs" }, Find(index, "zipword"));
+            }
+        }
+
+        [Fact]
+        public void DocxTabsAndBreaksSeparateWordsAndABrokenDocxIsIndexedByNameAndClosed()
+        {
+            File.WriteAllBytes(Path.Combine(_files.Folder, "sheet.docx"), Files.Docx("Net</w:t><w:tab/><w:t>profit</w:t><w:br/><w:t>margin",
+                "Box</w:t><w:pict><w:txbxContent><w:p><w:r><w:t>inner</w:t></w:r></w:p></w:txbxContent></w:pict><w:t>"));
+            string broken = _files.Write("broken.docx", "no zip at all");
+            using (Index index = NewIndexOfFolder())
+            {
+                DocumentCollection results = index.Execute(Query.New("profit", false, true, new StringFilter("*")));
+                Assert.Equal(new[] { "sheet.docx" }, Names(results));
+                using (TextReader reader = index.CreateTextReader(results.First()))
+                    Assert.Equal("Net\tprofit\nmargin\nBox\ninner", reader.ReadToEnd());
+                Assert.Equal(new[] { "broken.docx", "sheet.docx" }, Find(index, "", masks: "*.docx"));
+                File.Open(broken, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
         }
 

@@ -50,7 +50,12 @@ namespace Indexer.Tests
 
         private T Get<T>(string name) where T : Control
         {
-            return (T)_form.Controls.Find(name, true)[0];
+            return Get<T>(_form, name);
+        }
+
+        private static T Get<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
         }
 
         private ListView Results
@@ -62,6 +67,37 @@ namespace Indexer.Tests
         {
             Get<TextBox>("phrase").Text = phrase;
             Get<Button>(button).PerformClick();
+        }
+
+        [Fact]
+        public void AStartFileThatIsNoIndexShowsItsErrorAndTheWindowGoesOnWithANewIndex()
+        {
+            MainForm form = new MainForm(_files.Write("notes.txt", "alpha notes"));
+            bool answered = false;
+            using (Timer closer = new Timer { Interval = 50 })
+                try
+                {
+                    // Each error box is answered as a user would.
+                    closer.Tick += delegate
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm)).ToList())
+                        {
+                            box.Close();
+                            answered = true;
+                        }
+                    };
+                    closer.Start();
+                    form.Show();
+                    Pump(() => answered);
+
+                    Get<TextBox>(form, "phrase").Text = "alpha";
+                    Get<Button>(form, "search").PerformClick();
+                    Assert.Equal("Search for \"alpha\" returned no results", Get<ComboBox>(form, "history").Text);
+                }
+                finally
+                {
+                    form.Close();
+                }
         }
 
         [Fact]

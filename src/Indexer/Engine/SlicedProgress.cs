@@ -3,8 +3,9 @@ namespace Indexer.Engine
     /// <summary>
     /// Splits one progress range into weighted slices. Each slice reports its own 0..max, which
     /// maps onto its share of the whole (the sum of the weights). Slices take their place in the
-    /// whole in the order they are opened or skipped, so the whole only moves forward. The whole
-    /// opens with the first slice, and reaches the IProgress it was built on, or the DoX overrides.
+    /// whole in the order they first report (a step, a close or a skip), not the order they are
+    /// added or opened, so the whole only moves forward. The whole opens with the first slice
+    /// opened, and reaches the IProgress it was built on, or the DoX overrides.
     /// </summary>
     public class SlicedProgress
     {
@@ -62,9 +63,8 @@ namespace Indexer.Engine
             }
         }
 
-        private void OpenSlice(Slice slice)
+        private void OpenSlice()
         {
-            Place(slice);
             if (!_opened)
             {
                 _opened = true;
@@ -129,11 +129,12 @@ namespace Indexer.Engine
             {
                 _min = min;
                 _max = max;
-                _owner.OpenSlice(this);
+                _owner.OpenSlice();
             }
 
             protected override bool DoStep(ulong value)
             {
+                _owner.Place(this);
                 ulong share = Weight;
                 if (value < _max)
                     share = (ulong)((double)Weight * (value - _min) / (_max - _min));
@@ -150,6 +151,7 @@ namespace Indexer.Engine
             /// </summary>
             protected override void DoClose()
             {
+                _owner.Place(this);
                 _owner.StepWhole(Offset + Weight);
             }
         }

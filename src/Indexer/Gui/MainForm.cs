@@ -54,7 +54,7 @@ namespace Indexer.Gui
             {
                 if (_startFileName != null)
                     OpenIndex(_startFileName);
-                else
+                if (_index == null)
                     NewIndex();
             };
             KeyDown += delegate(object sender, KeyEventArgs e)
