@@ -1,6 +1,7 @@
 // Stands in for Lucene.Net 2.0 (Lucene.Net.Analysis): only the members this program calls,
 // written for it. The registry serves Lucene.Net 4.8 alone, whose API differs.
 using System.IO;
+using System.Text;
 
 namespace Lucene.Net.Analysis
 {
@@ -24,14 +25,10 @@ namespace Lucene.Net.Analysis
     public class Token
     {
         private string _text;
-        private int _start;
-        private int _end;
 
-        public Token(string text, int start, int end)
+        public Token(string text)
         {
             _text = text;
-            _start = start;
-            _end = end;
         }
 
         public string TermText() => _text;
@@ -58,16 +55,11 @@ namespace Lucene.Net.Analysis
     }
 
     /// <summary>
-    /// Emits the runs of characters that IsTokenChar accepts, each passed through Normalize. Runs
-    /// longer than 255 characters are split.
+    /// Emits the runs of characters that IsTokenChar accepts, each passed through Normalize.
     /// </summary>
     public abstract class CharTokenizer : Tokenizer
     {
-        private char[] _buffer = new char[4096];
-        private int _index;
-        private int _length;
-        private int _offset;
-        private char[] _word = new char[255];
+        private StringBuilder _word = new StringBuilder();
 
         protected CharTokenizer(TextReader input)
             : base(input)
@@ -80,37 +72,16 @@ namespace Lucene.Net.Analysis
 
         public override Token Next()
         {
-            int length = 0;
-            int start = 0;
-            while (true)
+            _word.Length = 0;
+            int c;
+            while ((c = input.Read()) >= 0)
             {
-                if (_index >= _length)
-                {
-                    _index = 0;
-                    _length = input == null ? 0 : input.Read(_buffer, 0, _buffer.Length);
-                    if (_length <= 0)
-                    {
-                        _length = 0;
-                        if (length == 0)
-                            return null;
-                        break;
-                    }
-                }
-
-                char c = _buffer[_index++];
-                _offset++;
-                if (IsTokenChar(c))
-                {
-                    if (length == 0)
-                        start = _offset - 1;
-                    _word[length++] = Normalize(c);
-                    if (length == _word.Length)
-                        break;
-                }
-                else if (length > 0)
+                if (IsTokenChar((char)c))
+                    _word.Append(Normalize((char)c));
+                else if (_word.Length > 0)
                     break;
             }
-            return new Token(new string(_word, 0, length), start, start + length);
+            return _word.Length > 0 ? new Token(_word.ToString()) : null;
         }
     }
 
