@@ -1,6 +1,5 @@
 // Stands in for Lucene.Net 2.0 (Lucene.Net.Documents): only the members this program calls,
 // written for it. The registry serves Lucene.Net 4.8 alone, whose API differs.
-using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -24,20 +23,18 @@ namespace Lucene.Net.Documents
     }
 
     /// <summary>
-    /// Text (stored and/or indexed), a reader (tokenized, not stored) or bytes (stored only).
+    /// Text (stored, maybe indexed whole), a reader (tokenized, not stored) or bytes (stored only).
     /// </summary>
     public class Field
     {
         public enum Store
         {
-            YES,
-            NO
+            YES
         }
 
         public enum Index
         {
             NO,
-            TOKENIZED,
             UN_TOKENIZED
         }
 
@@ -51,29 +48,24 @@ namespace Lucene.Net.Documents
 
         public Field(string name, string value, Store store, Index index)
         {
-            if (store == Store.NO && index == Index.NO)
-                throw new ArgumentException("A field must be stored or indexed.");
-            Name = name ?? throw new ArgumentNullException(nameof(name));
-            StringValue = value ?? throw new ArgumentNullException(nameof(value));
-            IsStored = store == Store.YES;
+            Name = name;
+            StringValue = value;
+            IsStored = true;
             IsIndexed = index != Index.NO;
-            IsTokenized = index == Index.TOKENIZED;
         }
 
         public Field(string name, TextReader reader)
         {
-            Name = name ?? throw new ArgumentNullException(nameof(name));
-            ReaderValue = reader ?? throw new ArgumentNullException(nameof(reader));
+            Name = name;
+            ReaderValue = reader;
             IsIndexed = true;
             IsTokenized = true;
         }
 
         public Field(string name, byte[] value, Store store)
         {
-            if (store != Store.YES)
-                throw new ArgumentException("A binary field must be stored.");
-            Name = name ?? throw new ArgumentNullException(nameof(name));
-            BinaryValue = value ?? throw new ArgumentNullException(nameof(value));
+            Name = name;
+            BinaryValue = value;
             IsStored = true;
         }
     }

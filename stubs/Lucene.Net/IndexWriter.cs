@@ -90,7 +90,7 @@ namespace Lucene.Net.Index
                         AddPosition(terms, field.StringValue, length++, docNumber, touched);
                     else
                     {
-                        TokenStream stream = _analyzer.TokenStream(field.Name, field.ReaderValue ?? new StringReader(field.StringValue));
+                        TokenStream stream = _analyzer.TokenStream(field.Name, field.ReaderValue);
                         try
                         {
                             Token token;
