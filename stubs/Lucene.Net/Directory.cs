@@ -9,11 +9,8 @@ namespace Lucene.Net.Store
     /// </summary>
     public abstract class Directory
     {
-        public abstract string[] List();
         public abstract bool FileExists(string name);
-        public abstract long FileModified(string name);
         public abstract void DeleteFile(string name);
-        public abstract long FileLength(string name);
         /// <summary>
         /// Opens an existing file for reading; throws FileNotFoundException when it is missing.
         /// </summary>

@@ -93,7 +93,7 @@ namespace Indexer.Engine
             return Path.Combine(_folder, name);
         }
 
-        public override string[] List()
+        public string[] List()
         {
             string[] result = System.IO.Directory.GetFiles(_folder);
             for (int i = 0; i < result.Length; i++)
@@ -106,7 +106,7 @@ namespace Indexer.Engine
             return File.Exists(GetFullPath(name));
         }
 
-        public override long FileModified(string name)
+        public long FileModified(string name)
         {
             return File.GetLastWriteTimeUtc(GetFullPath(name)).ToFileTimeUtc();
         }
@@ -119,7 +119,7 @@ namespace Indexer.Engine
         /// <summary>
         /// A missing file has length 0.
         /// </summary>
-        public override long FileLength(string name)
+        public long FileLength(string name)
         {
             FileInfo info = new FileInfo(GetFullPath(name));
             return info.Exists ? info.Length : 0;
