@@ -123,8 +123,6 @@ namespace Lucene.Net.Index
 
         public int NumDocs() => File.Stored.Count - File.DeletedCount;
 
-        internal bool IsDeleted(int n) => File.Deleted[n];
-
         public Document Document(int n)
         {
             if (File.Deleted[n])

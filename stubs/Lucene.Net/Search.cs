@@ -1,7 +1,6 @@
 // Stands in for Lucene.Net 2.0 (Lucene.Net.Search): only the members this program calls,
 // written for it. The registry serves Lucene.Net 4.8 alone, whose API differs. Nothing is
 // scored: hits come in document order.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,19 +68,15 @@ namespace Lucene.Net.Search
     /// </summary>
     public class BooleanQuery : Query
     {
-        private static int _maxClauseCount = 1024;
         private List<Query> _clauses = new List<Query>();
         private List<bool> _required = new List<bool>();
 
         public static void SetMaxClauseCount(int maxClauseCount)
         {
-            _maxClauseCount = maxClauseCount;
         }
 
         internal void Add(Query query, bool required)
         {
-            if (_clauses.Count >= _maxClauseCount)
-                throw new InvalidOperationException("More than " + _maxClauseCount + " clauses in a BooleanQuery.");
             _clauses.Add(query);
             _required.Add(required);
         }
@@ -152,7 +147,7 @@ namespace Lucene.Net.Search
         public override Hits Search(Query query, Filter filter)
         {
             BitArray bits = filter?.Bits(_reader);
-            List<int> ids = query.Matches(_reader).FindAll(doc => !_reader.IsDeleted(doc) && (bits == null || (doc < bits.Length && bits[doc])));
+            List<int> ids = query.Matches(_reader).FindAll(doc => bits == null || (doc < bits.Length && bits[doc]));
             return new Hits(_reader, ids);
         }
 
