@@ -140,7 +140,7 @@ namespace Lucene.Net.Index
 
         public TermEnum Terms(Term t) => new TermEnum(File, File.Seek(t.Field(), t.Text()));
 
-        public TermDocs TermDocs(Term t) => File.Postings(File.Find(t.Field(), t.Text()), true);
+        public TermDocs TermDocs(Term t) => File.Postings(File.Find(t.Field(), t.Text()));
 
         public void Close()
         {

@@ -61,11 +61,11 @@ namespace Lucene.Net.Index
             return t < TermCount && TermFields[t] == field && TermTexts[t] == text ? t : -1;
         }
 
-        public TermDocs Postings(int term, bool skipDeleted)
+        public TermDocs Postings(int term)
         {
             if (term < 0)
                 return new TermDocs(null, 0, 0, null);
-            return new TermDocs(PostingData, PostingStarts[term], DocFreqs[term], skipDeleted ? Deleted : null);
+            return new TermDocs(PostingData, PostingStarts[term], DocFreqs[term], Deleted);
         }
 
         public static byte[] EncodeDocument(Document document)
@@ -139,7 +139,7 @@ namespace Lucene.Net.Index
                 if (compare <= 0)
                 {
                     if (compact)
-                        docFreq += output.CopyFrom(Postings(i, true), map);
+                        docFreq += output.CopyFrom(Postings(i), map);
                     else
                     {
                         output.Append(PostingData, PostingStarts[i], PostingStarts[i + 1] - PostingStarts[i]);
