@@ -99,11 +99,7 @@ namespace Lucene.Net.QueryParsers
 
             StringBuilder phrase = new StringBuilder();
             while (_position < _text.Length && _text[_position] != '"')
-            {
-                if (_text[_position] == '\\' && _position + 1 < _text.Length)
-                    _position++;
                 phrase.Append(_text[_position++]);
-            }
             if (_position++ >= _text.Length)
                 throw Error("Missing '\"'");
 
@@ -118,7 +114,7 @@ namespace Lucene.Net.QueryParsers
             {
                 stream.Close();
             }
-            return terms.Count == 0 ? (Query)new BooleanQuery() : new PhraseQuery(terms);
+            return new PhraseQuery(terms);
         }
     }
 }
