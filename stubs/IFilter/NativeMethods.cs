@@ -12,18 +12,16 @@ namespace LorreNo.IFilter {
    using System.Xml.Linq;
 
    internal static class NativeMethods {
-      private const int E_FAIL = unchecked((int)0x80004005);
-
       public static int LoadIFilter(string pwcsPath, object pUnkOuter, out object ppIUnk) {
          ppIUnk = null;
          try {
             using (ZipArchive archive = new ZipArchive(File.OpenRead(pwcsPath))) {
                if (archive.GetEntry(DocxFilter.DocumentEntry) == null) {
-                  return E_FAIL;
+                  return unchecked((int)IFilterReturnCode.E_FAIL);
                }
             }
          } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) {
-            return E_FAIL;
+            return unchecked((int)IFilterReturnCode.E_FAIL);
          }
          ppIUnk = new DocxFilter(pwcsPath);
          return 0;
