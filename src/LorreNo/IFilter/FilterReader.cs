@@ -29,10 +29,6 @@ namespace LorreNo.IFilter {
          }
       }
 
-      public override int Peek() {
-         return Fill() ? _buffer[_position] : -1;
-      }
-
       public override int Read() {
          return Fill() ? _buffer[_position++] : -1;
       }
