@@ -84,17 +84,8 @@ namespace Explorer.Model
             return line.Substring(line.IndexOf('=') + 1).Trim();
         }
 
-        /// <summary>
-        /// A null value deletes the key.
-        /// </summary>
         public void WriteString(string key, string value)
         {
-            if (value == null)
-            {
-                Delete(key);
-                return;
-            }
-
             int slash = key.LastIndexOf('/');
             string line = key.Substring(slash + 1) + "=" + value;
             int sectionEnd;
