@@ -12,19 +12,17 @@ namespace LorreNo.IFilter {
    using System.Xml.Linq;
 
    internal static class NativeMethods {
-      private const int E_FAIL = unchecked((int)0x80004005);
-
       public static int LoadIFilter(string pwcsPath, object pUnkOuter, out object ppIUnk) {
          ppIUnk = null;
          try {
             using (Stream stream = File.OpenRead(pwcsPath))
             using (ZipArchive archive = new ZipArchive(stream)) {
                if (archive.GetEntry(DocxFilter.DocumentEntry) == null) {
-                  return E_FAIL;
+                  return unchecked((int)IFilterReturnCode.E_FAIL);
                }
             }
          } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException) {
-            return E_FAIL;
+            return unchecked((int)IFilterReturnCode.E_FAIL);
          }
          ppIUnk = new DocxFilter(pwcsPath);
          return 0;

@@ -123,8 +123,6 @@ namespace Lucene.Net.Index
 
         public int NumDocs() => File.Stored.Count - File.DeletedCount;
 
-        internal bool IsDeleted(int n) => File.Deleted[n];
-
         public Document Document(int n)
         {
             if (File.Deleted[n])
@@ -142,7 +140,7 @@ namespace Lucene.Net.Index
 
         public TermEnum Terms(Term t) => new TermEnum(File, File.Seek(t.Field(), t.Text()));
 
-        public TermDocs TermDocs(Term t) => File.Postings(File.Find(t.Field(), t.Text()), true);
+        public TermDocs TermDocs(Term t) => File.Postings(File.Find(t.Field(), t.Text()));
 
         public void Close()
         {
