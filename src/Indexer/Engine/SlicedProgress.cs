@@ -36,8 +36,7 @@ namespace Indexer.Engine
         public void Skip(SingleProgress slice)
         {
             Slice item = (Slice)slice;
-            Place(item);
-            StepWhole(item.Offset + item.Weight);
+            StepSlice(item, item.Weight);
         }
 
         /// <summary>
@@ -53,7 +52,10 @@ namespace Indexer.Engine
             }
         }
 
-        private void Place(Slice slice)
+        /// <summary>
+        /// Steps the whole to the given share of a slice, placing the slice on its first report.
+        /// </summary>
+        private bool StepSlice(Slice slice, ulong share)
         {
             if (!slice.Placed)
             {
@@ -61,6 +63,7 @@ namespace Indexer.Engine
                 slice.Placed = true;
                 _placed += slice.Weight;
             }
+            return StepWhole(slice.Offset + share);
         }
 
         private void OpenSlice()
@@ -134,11 +137,10 @@ namespace Indexer.Engine
 
             protected override bool DoStep(ulong value)
             {
-                _owner.Place(this);
                 ulong share = Weight;
                 if (value < _max)
                     share = (ulong)((double)Weight * (value - _min) / (_max - _min));
-                return _owner.StepWhole(Offset + share);
+                return _owner.StepSlice(this, share);
             }
 
             protected override void DoWrite(string message)
@@ -151,8 +153,7 @@ namespace Indexer.Engine
             /// </summary>
             protected override void DoClose()
             {
-                _owner.Place(this);
-                _owner.StepWhole(Offset + Weight);
+                _owner.StepSlice(this, Weight);
             }
         }
     }
