@@ -637,7 +637,9 @@ namespace Indexer.Engine
                         EndUpdate();
                         Modified = wasModified;
                     }
-                    _reader = IndexReader.Open(_store);
+                    // The update above may already have opened a reader through EndUpdate.
+                    if (_reader == null)
+                        _reader = IndexReader.Open(_store);
                 }
                 return _reader;
             }
@@ -4012,12 +4014,12 @@ namespace Indexer.Engine
             {
                 // EndInvoke here is skipped when Close already took the delegate, so the result is
                 // ended exactly once.
-                if (_fileCounter != null)
+                FileCounter c = System.Threading.Interlocked.Exchange(ref _fileCounter, null);
+                if (c != null)
                 {
-                    _count += _fileCounter.EndInvoke(result);
+                    _count += c.EndInvoke(result);
                     _activateProgress = true;
                 }
-                _fileCounter = null;
             }
 
             private int CountFiles(Reader io, List<string> folders)
@@ -4054,12 +4056,11 @@ namespace Indexer.Engine
             /// </remarks>
             private void Close()
             {
-                if (_fileCounter != null)
+                // The field is taken and cleared in one step before the join, so the completion
+                // callback does not call EndInvoke a second time.
+                FileCounter c = System.Threading.Interlocked.Exchange(ref _fileCounter, null);
+                if (c != null)
                 {
-                    // The field is cleared before the join, so the completion callback does not
-                    // call EndInvoke a second time.
-                    FileCounter c = _fileCounter;
-                    _fileCounter = null;
                     _stopCounting = true;
                     c.EndInvoke(_fileCounterResult);
                 }

@@ -68,11 +68,16 @@ namespace Indexer.Gui {
          command.Worker = this;
          try {
             MethodInvoker invoker = delegate {
+               ThreadPriority priority = Thread.CurrentThread.Priority;
                WorkItemRunning();
                try {
                   command.DoWork();
                } finally {
                   _running = null;
+                  // The pool thread goes back to the priority it came with, before later pool work
+                  // runs on it.
+                  WorkerThread = null;
+                  Thread.CurrentThread.Priority = priority;
                }
             };
             // Cleared first so an error left from an earlier run of the same item is not rethrown.
