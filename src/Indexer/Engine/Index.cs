@@ -506,7 +506,7 @@ namespace Indexer.Engine
             set
             {
                 _cachedDocumentIdSeed = value;
-                WriteConfigValue("Index/LastCachedDocumentId", (long)_cachedDocumentIdSeed);
+                WriteConfigValue("Index/LastCachedDocumentId", _cachedDocumentIdSeed);
             }
         }
 
@@ -929,25 +929,25 @@ namespace Indexer.Engine
             return 1;
         }
 
-        public SearchResult[] Execute(Query query, string Text)
+        public SearchResult[] Execute(Query query, string text)
         {
-            SearchResults searchResults = InternalExecute(query, Text);
+            SearchResults searchResults = InternalExecute(query, text);
             if (searchResults == null)
                 return null;
 
             return searchResults.ToArray();
         }
 
-        private SearchResults InternalExecute(Query query, string Text)
+        private SearchResults InternalExecute(Query query, string text)
         {
             if (query == null)
                 return null;
 
             if (query is SimpleQuery)
-                return InternalExecute((SimpleQuery)query, Text);
+                return InternalExecute((SimpleQuery)query, text);
 
             if (query is CombinedQuery)
-                return InternalExecute((CombinedQuery)query, Text);
+                return InternalExecute((CombinedQuery)query, text);
 
             throw new NotImplementedException();
         }
@@ -956,15 +956,15 @@ namespace Indexer.Engine
         /// Merges the per-line match ranges of both sides. AND NOT sets RightAddsToResultSet to
         /// false, so excluded phrases are never highlighted.
         /// </summary>
-        private SearchResults InternalExecute(CombinedQuery query, string Text)
+        private SearchResults InternalExecute(CombinedQuery query, string text)
         {
             SearchResults leftList = null;
             if (query.LeftAddsToResultSet)
-                leftList = InternalExecute(query.Left, Text);
+                leftList = InternalExecute(query.Left, text);
 
             if (query.RightAddsToResultSet)
             {
-                SearchResults rightList = InternalExecute(query.Right, Text);
+                SearchResults rightList = InternalExecute(query.Right, text);
                 if (rightList != null)
                 {
                     if (leftList == null)
@@ -1016,12 +1016,12 @@ namespace Indexer.Engine
         /// Returns match positions as row (0-based line number), column and phrase length. The
         /// result is null, not empty, when there is no phrase or no match.
         /// </summary>
-        private SearchResults InternalExecute(SimpleQuery query, string Text)
+        private SearchResults InternalExecute(SimpleQuery query, string text)
         {
             SearchResults result = null;
             if (!string.IsNullOrEmpty(query.Phrase))
             {
-                TextReader reader = new StringReader(Text);
+                TextReader reader = new StringReader(text);
                 try
                 {
                     int count = 0;
@@ -1280,9 +1280,9 @@ namespace Indexer.Engine
                 SingleProgress enumerateTokens = progress.Add(10);
                 SingleProgress loadingDocuments = progress.Add(200);
 
-                AnalyzerBase queryAnalyzier = CreateAnalyzer(AnalyzerMode.TokenizeQuery);
+                AnalyzerBase queryAnalyzer = CreateAnalyzer(AnalyzerMode.TokenizeQuery);
                 string tokens = "";
-                TokenStream queryStream = queryAnalyzier.TokenStream(DocumentFields.Contents, new StringReader(phrase));
+                TokenStream queryStream = queryAnalyzer.TokenStream(DocumentFields.Contents, new StringReader(phrase));
                 Token token;
                 while ((token = queryStream.Next()) != null)
                 {
@@ -1308,7 +1308,7 @@ namespace Indexer.Engine
                 }
                 else
                 {
-                    bool phrasesSupported = queryAnalyzier.SupportsPhrases(AnalyzerMode.TokenizeDocument);
+                    bool phrasesSupported = queryAnalyzer.SupportsPhrases(AnalyzerMode.TokenizeDocument);
                     bool oneWordOnly = !tokens.Contains(" ");
                     bool exactMatch = false;
                     bool leftPart;
@@ -1325,8 +1325,8 @@ namespace Indexer.Engine
                         // leftPart and rightPart are true when the phrase starts or ends with a
                         // token character. The match may then sit inside a longer indexed term, so
                         // terms are scanned instead of matched exactly.
-                        rightPart = WordPartAt(queryAnalyzier, phrase, phrase.Length - 1, false);
-                        leftPart = WordPartAt(queryAnalyzier, phrase, 0, false);
+                        rightPart = WordPartAt(queryAnalyzer, phrase, phrase.Length - 1, false);
+                        leftPart = WordPartAt(queryAnalyzer, phrase, 0, false);
                         if (leftPart || rightPart)
                         {
                             // A single word with token characters at both ends may occur anywhere
@@ -1498,17 +1498,17 @@ namespace Indexer.Engine
                             BooleanQuery.SetMaxClauseCount(int.MaxValue);
                             try
                             {
-                                QueryParser parser = new QueryParser(DocumentFields.Contents, queryAnalyzier);
+                                QueryParser parser = new QueryParser(DocumentFields.Contents, queryAnalyzer);
                                 Lucene.Net.Search.Query query = parser.Parse(tokens);
 
-                                Hits hits2;
+                                Hits indexHits;
                                 if (filter == null)
-                                    hits2 = searcher.Search(query);
+                                    indexHits = searcher.Search(query);
                                 else
-                                    hits2 = searcher.Search(query, filter.CreateFilter());
+                                    indexHits = searcher.Search(query, filter.CreateFilter());
 
                                 enumerateTokens.Step(8);
-                                hits = new SearchResultsCollection(hits2, _io);
+                                hits = new SearchResultsCollection(indexHits, _io);
                             }
                             finally
                             {
@@ -1631,8 +1631,8 @@ namespace Indexer.Engine
             char accentChar = Encoding.Default.GetString(character)[0];
 
             string normalized = Convert.ToString(accentChar).Normalize(System.Text.NormalizationForm.FormKD);
-            Encoding uni = System.Text.Encoding.GetEncoding(Encoding.ASCII.CodePage, new System.Text.EncoderReplacementFallback(""), new System.Text.DecoderReplacementFallback(""));
-            byte[] bytes = uni.GetBytes(normalized);
+            Encoding ascii = System.Text.Encoding.GetEncoding(Encoding.ASCII.CodePage, new System.Text.EncoderReplacementFallback(""), new System.Text.DecoderReplacementFallback(""));
+            byte[] bytes = ascii.GetBytes(normalized);
             string result = System.Text.Encoding.ASCII.GetString(bytes);
 
             if (result.Length != 1)
@@ -3283,8 +3283,8 @@ namespace Indexer.Engine
 
         private class OldSourceCodeTokenizer : LetterTokenizer
         {
-            public OldSourceCodeTokenizer(TextReader in_Renamed)
-                : base(in_Renamed)
+            public OldSourceCodeTokenizer(TextReader input)
+                : base(input)
             {
             }
 
@@ -3325,8 +3325,8 @@ namespace Indexer.Engine
 
         private class SourceCodeTokenizer : LetterTokenizer
         {
-            public SourceCodeTokenizer(TextReader in_Renamed)
-                : base(in_Renamed)
+            public SourceCodeTokenizer(TextReader input)
+                : base(input)
             {
             }
 
@@ -3382,8 +3382,8 @@ namespace Indexer.Engine
             private CaseSensitiveSortedList _duplicates;
             private int _maxDigits;
 
-            public ReducingSourceCodeTokenizer(TextReader in_Renamed, bool skipDuplicates, int maxDigits)
-                : base(in_Renamed)
+            public ReducingSourceCodeTokenizer(TextReader input, bool skipDuplicates, int maxDigits)
+                : base(input)
             {
                 if (skipDuplicates)
                     _duplicates = new CaseSensitiveSortedList();
@@ -3396,7 +3396,7 @@ namespace Indexer.Engine
             private static bool SoundsLikeWord(string token)
             {
                 char previousChar = '\0';
-                int previousCharRepeaded = 0;
+                int previousCharRepeated = 0;
 
                 int aCount = 0;
                 int mCount = 0;
@@ -3406,14 +3406,14 @@ namespace Indexer.Engine
                     char c = token[i];
                     if (c == previousChar)
                     {
-                        previousCharRepeaded++;
-                        if (previousCharRepeaded >= 4)
+                        previousCharRepeated++;
+                        if (previousCharRepeated >= 4)
                             return false;
                     }
                     else
                     {
                         previousChar = c;
-                        previousCharRepeaded = 1;
+                        previousCharRepeated = 1;
                     }
 
                     c = char.ToLowerInvariant(c);
@@ -4014,10 +4014,10 @@ namespace Indexer.Engine
             {
                 // EndInvoke here is skipped when Close already took the delegate, so the result is
                 // ended exactly once.
-                FileCounter c = System.Threading.Interlocked.Exchange(ref _fileCounter, null);
-                if (c != null)
+                FileCounter counter = System.Threading.Interlocked.Exchange(ref _fileCounter, null);
+                if (counter != null)
                 {
-                    _count += c.EndInvoke(result);
+                    _count += counter.EndInvoke(result);
                     _activateProgress = true;
                 }
             }
@@ -4058,11 +4058,11 @@ namespace Indexer.Engine
             {
                 // The field is taken and cleared in one step before the join, so the completion
                 // callback does not call EndInvoke a second time.
-                FileCounter c = System.Threading.Interlocked.Exchange(ref _fileCounter, null);
-                if (c != null)
+                FileCounter counter = System.Threading.Interlocked.Exchange(ref _fileCounter, null);
+                if (counter != null)
                 {
                     _stopCounting = true;
-                    c.EndInvoke(_fileCounterResult);
+                    counter.EndInvoke(_fileCounterResult);
                 }
 
                 if (_progressActive)
