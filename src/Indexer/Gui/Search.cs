@@ -160,21 +160,21 @@ namespace Indexer.Gui
             {
                 // Phrases are quoted and joined, so ["a","b"] becomes "a","b"; with no phrases the
                 // result is just two quote marks, which means no phrase.
-                string _phrase = "\"" + string.Join(@""",""", Query.Phrases) + "\"";
-                string _masks = Masks;
-                bool appendPhrase = _phrase != "\"\"";
+                string phrase = "\"" + string.Join(@""",""", Query.Phrases) + "\"";
+                string masks = Masks;
+                bool appendPhrase = phrase != "\"\"";
                 // An empty mask, "*" or "*.*" matches every file, so it is left out of the label.
-                bool appendMasks = !String.IsNullOrEmpty(_masks) && _masks != "*" && _masks != "*.*";
+                bool appendMasks = !String.IsNullOrEmpty(masks) && masks != "*" && masks != "*.*";
                 if (appendMasks)
                 {
-                    _masks = "\"" + _masks + "\"";
+                    masks = "\"" + masks + "\"";
                     if (appendPhrase)
-                        return GetDisplayLabelForMasksAndPhrase(_masks, _phrase);
+                        return GetDisplayLabelForMasksAndPhrase(masks, phrase);
                     else
-                        return GetDisplayLabelForMasks(_masks);
+                        return GetDisplayLabelForMasks(masks);
                 }
                 else if (appendPhrase)
-                    return GetDisplayLabelForPhrase(_phrase);
+                    return GetDisplayLabelForPhrase(phrase);
                 else
                     return GetDisplayLabel();
             }

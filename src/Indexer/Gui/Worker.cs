@@ -179,27 +179,27 @@ namespace Indexer.Gui {
          Lock();
          // Only the copy is taken under the lock. Observer calls run unlocked, so slow UI code
          // never blocks the worker.
-         Status hlp = _status;
+         Status status = _status;
          UnLock();
-         if (_lastStatus.DocumentCount != hlp.DocumentCount) {
-            _lastStatus.DocumentCount = hlp.DocumentCount;
+         if (_lastStatus.DocumentCount != status.DocumentCount) {
+            _lastStatus.DocumentCount = status.DocumentCount;
             if (_observer != null) {
                _observer.DocumentCountChanged(_lastStatus.DocumentCount);
             }
          }
-         if (_lastStatus.FoundDocumentCount != hlp.FoundDocumentCount) {
-            _lastStatus.FoundDocumentCount = hlp.FoundDocumentCount;
+         if (_lastStatus.FoundDocumentCount != status.FoundDocumentCount) {
+            _lastStatus.FoundDocumentCount = status.FoundDocumentCount;
             if (_observer != null) {
                _observer.FoundDocumentCountChanged(_lastStatus.FoundDocumentCount);
             }
          }
-         if (_lastStatus.ProgressVisible != hlp.ProgressVisible) {
-            _lastStatus.ProgressVisible = hlp.ProgressVisible;
+         if (_lastStatus.ProgressVisible != status.ProgressVisible) {
+            _lastStatus.ProgressVisible = status.ProgressVisible;
             // Size and message are taken only when progress becomes visible. Later size changes
             // are not shown until it is reopened.
             if (_lastStatus.ProgressVisible) {
-               _lastStatus.ProgressSize = hlp.ProgressSize;
-               _lastStatus.ProgressMessage = hlp.ProgressMessage;
+               _lastStatus.ProgressSize = status.ProgressSize;
+               _lastStatus.ProgressMessage = status.ProgressMessage;
                if (_observer != null) {
                   _observer.OpenProgress(_lastStatus.ProgressMessage, _lastStatus.ProgressSize);
                }
@@ -212,9 +212,9 @@ namespace Indexer.Gui {
          // When ShowProgress was called, its answer counts and InterruptRequested is skipped for
          // this tick.
          bool progress = true;
-         if (_lastStatus.ProgressVisible && _lastStatus.ProgressValue != hlp.ProgressValue) {
+         if (_lastStatus.ProgressVisible && _lastStatus.ProgressValue != status.ProgressValue) {
             progress = false;
-            _lastStatus.ProgressValue = hlp.ProgressValue;
+            _lastStatus.ProgressValue = status.ProgressValue;
             if (_observer != null) {
                bool value = _observer.ShowProgress(_lastStatus.ProgressValue);
                if (!value) {
@@ -234,10 +234,10 @@ namespace Indexer.Gui {
             }
          }
          // steeds terugmelden
-         if (_lastStatus.ProgressMessage != hlp.ProgressMessage) {
+         if (_lastStatus.ProgressMessage != status.ProgressMessage) {
             // Checked after OpenProgress has copied the message, so the opening message is not
             // sent again via ShowMessage.
-            _lastStatus.ProgressMessage = hlp.ProgressMessage;
+            _lastStatus.ProgressMessage = status.ProgressMessage;
             if (_observer != null) {
                _observer.ShowMessage(_lastStatus.ProgressMessage);
             }
